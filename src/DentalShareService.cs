@@ -1,7 +1,5 @@
 namespace DentalShareService
 {
-  using DentalShareFileTransfer;
-  using DentalShareFileTransfer.File;
   using DentalShareServiceInterface.Events;
   using DentalShareUtils;
   using log4net;

@@ -1857,7 +1857,7 @@ namespace DentalShareService
 
                         JobStatus status;
                         String errorCode;
-                        if (httpResponse.ContinueCode == UploadContinueCode.Unknown)
+                        if (httpResponse.ContinueCode == UploadContinueCode.Undefined)
                         {
                             status = Map2JobStatus(httpResponse.HttpCode);
                             errorCode = String.Format("HTTP {0} ({1})", httpResponse.HttpCode, httpResponse.HttpCodeNum);
@@ -2737,6 +2737,10 @@ namespace DentalShareService
             catch (IOException e)
             {
                 return SignupError.mapAndLogException("IOException", e);
+            }
+            catch (HttpRequestException e)
+            {
+                return SignupError.mapAndLogException("WebException", e);
             }
             catch (Exception e)
             {

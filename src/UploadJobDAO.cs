@@ -9,12 +9,12 @@ namespace DentalShareService
     class UploadJobDAO : GenericDAO<UploadJobData, string>
     {
         /// <summary>
-        /// Closed means every status with a value at or above Failed except Undefined, so this
-        /// split depends on enum order: new closed states must be placed after Failed.
+        /// Closed means every status with a value at or above Unknown except Undefined, so this
+        /// split depends on enum order: new closed states must be placed after Unknown.
         /// </summary>
         private static readonly JobStatus[] ClosedStates = Enum.GetValues(typeof(JobStatus))
             .Cast<JobStatus>()
-            .Where(v => v >= JobStatus.Failed && v != JobStatus.Undefined)
+            .Where(v => v >= JobStatus.Unknown && v != JobStatus.Undefined)
             .ToArray();
 
         public virtual UploadJobData? GetItem(string jobKey)   // returns null if not found

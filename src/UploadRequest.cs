@@ -157,7 +157,7 @@ namespace DentalShareService
 
 				log.Debug("Cancel UploadRequest");
 				cancelTokenSrc.Cancel();
-				responseTask.Wait();
+				responseTask.ContinueWith(t => { }).Wait();
 				log.Debug("UploadRequest canceled");
 			}
 		}
