@@ -102,7 +102,7 @@ namespace DentalShareService.Tests
             Assert.Equal(JobStatus.Finished, loaded.JobStatus);
             Assert.Same(finished.MirrorList, loaded.MirrorList);
             Assert.Equal("alice123", loaded.UserPasswd);
-            Assert.Empty(dao.FindJobsStartedBefore(since).Where(j => keys.Contains(j.JobKey)));
+            Assert.DoesNotContain(dao.FindJobsStartedBefore(since), j => keys.Contains(j.JobKey));
 
             var cancelDao = new UploadCancelDAO();
             var cancel = new UploadCancel("alice", "lab", "alice123", "up1", finished.MirrorList, finished.JobKey, false);
