@@ -25,10 +25,8 @@ namespace xstream
     /// are left out. A field whose name is also used by another class of the hierarchy gets a
     /// "defined-in" attribute (the declaring type's full name). Values: a matching converter's
     /// text; primitives, string, decimal, DateTime, DateTimeOffset, TimeSpan, Guid as invariant
-    /// text; enums as their number; byte[] as base64; other one-dimensional arrays and
-    /// List&lt;T&gt; as one child element per item (a null item as &lt;null/&gt;);
-    /// Dictionary&lt;K,V&gt; as &lt;entry&gt; children holding &lt;key&gt; and &lt;value&gt;; any
-    /// other object recursively the same way. A value whose type is not the declared one
+    /// text; enums as their number; byte[] as base64; other one-dimensional arrays as one child
+    /// element per item (a null item as &lt;null/&gt;); any other object recursively the same way. A value whose type is not the declared one
     /// carries a "class" attribute ("Full.Type.Name, Assembly"). Object graphs must not have
     /// cycles (writing throws); an object referenced twice is written, and read back, twice.
     /// </para>
@@ -45,9 +43,6 @@ namespace xstream
         private const string ClassAttribute = "class";
         private const string DefinedInAttribute = "defined-in";
         private const string NullElement = "null";
-        private const string EntryElement = "entry";
-        private const string KeyElement = "key";
-        private const string ValueElement = "value";
 
         private readonly List<IConverter> converters = new List<IConverter>();
 
@@ -122,10 +117,6 @@ namespace xstream
 
                 if (type.IsArray)
                     WriteItems(writer, (IEnumerable)value, type.GetElementType(), path);
-                else if (IsList(type))
-                    WriteItems(writer, (IEnumerable)value, type.GetGenericArguments()[0], path);
-                else if (IsDictionary(type))
-                    WriteEntries(writer, (IDictionary)value, type.GetGenericArguments(), path);
                 else
                     WriteFields(writer, value, path);
 
@@ -152,17 +143,6 @@ namespace xstream
             }
         }
 
-        private void WriteEntries(XmlWriter writer, IDictionary entries, Type[] types, HashSet<object> path)
-        {
-            foreach (DictionaryEntry entry in entries)
-            {
-                writer.WriteStartElement(EntryElement);
-                WriteValue(writer, KeyElement, null, entry.Key, types[0], path);
-                if (entry.Value != null)
-                    WriteValue(writer, ValueElement, null, entry.Value, types[1], path);
-                writer.WriteEndElement();
-            }
-        }
 
         private void WriteFields(XmlWriter writer, object obj, HashSet<object> path)
         {
@@ -199,10 +179,6 @@ namespace xstream
                 return SimpleFromText(element.Value, type);
             if (type.IsArray)
                 return ReadArray(element, type);
-            if (IsList(type))
-                return ReadList(element, type);
-            if (IsDictionary(type))
-                return ReadDictionary(element, type);
             if (type.IsAbstract || type.IsInterface)
                 throw new InvalidDataException("Element <" + element.Name + "> needs a class attribute for " + type.FullName);
             return ReadFields(element, type);
@@ -218,30 +194,6 @@ namespace xstream
             for (int i = 0; i < children.Count; i++)
                 array.SetValue(ReadItem(children[i], itemType), i);
             return array;
-        }
-
-        private object ReadList(XElement element, Type type)
-        {
-            IList list = (IList)Activator.CreateInstance(type);
-            Type itemType = type.GetGenericArguments()[0];
-            foreach (XElement child in element.Elements())
-                list.Add(ReadItem(child, itemType));
-            return list;
-        }
-
-        private object ReadDictionary(XElement element, Type type)
-        {
-            IDictionary dict = (IDictionary)Activator.CreateInstance(type);
-            Type[] types = type.GetGenericArguments();
-            foreach (XElement entry in element.Elements(EntryElement))
-            {
-                XElement key = entry.Element(KeyElement);
-                if (key == null)
-                    throw new InvalidDataException("Dictionary entry without key in <" + element.Name + ">");
-                XElement value = entry.Element(ValueElement);
-                dict.Add(ReadValue(key, types[0]), value == null ? null : ReadValue(value, types[1]));
-            }
-            return dict;
         }
 
         private object ReadItem(XElement element, Type itemType)
@@ -338,15 +290,6 @@ namespace xstream
                 || type == typeof(Guid) || type == typeof(byte[]);
         }
 
-        private static bool IsList(Type type)
-        {
-            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
-        }
-
-        private static bool IsDictionary(Type type)
-        {
-            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>);
-        }
 
         private static string ElementName(Type type)
         {
