@@ -262,6 +262,7 @@ namespace DentalShareService
                 this._stopping = true;
                 DateTime shutdownTimeout = DateTime.Now.AddMilliseconds(cfgShutdownTimeout);
                 TimeSpan remaining = TimeSpan.FromMilliseconds(0);
+                int finalizePermits = 0;
                 this._tryNextPackageJob.Set();
                 this._tryNextUploadJob.Set();
                 for (int i = 0; i < Settings.Default.MaxParallelUploadJobs; i++)
@@ -271,6 +272,7 @@ namespace DentalShareService
                         remaining = TimeSpan.FromMilliseconds(0);
                     if (!this._finalizeSemaphore.Wait(remaining))
                         break;
+                    finalizePermits++;
                 }
 
                 remaining = shutdownTimeout.Subtract(DateTime.Now);
@@ -280,6 +282,10 @@ namespace DentalShareService
                 remaining = shutdownTimeout.Subtract(DateTime.Now);
                 if (remaining.Ticks <= 0 || !this._uploadScheduler.Join(remaining))
                     log.InfoFormat("UploadJobScheduler not stopped in {0}", remaining);
+
+                // give the permits back, so finalizes run again after a later Start
+                if (finalizePermits > 0)
+                    this._finalizeSemaphore.Release(finalizePermits);
                     
                 MessagePort.Close();
             }
@@ -2457,7 +2463,10 @@ namespace DentalShareService
                 {
                     inUploadIndex = new List<UploadJobData>(this._jobIndex.Values);
                 }
-                inUploadQueue = new List<UploadJobData>(_jobQueue.ToArray());
+                lock (_jobQueue)
+                {
+                    inUploadQueue = new List<UploadJobData>(_jobQueue.ToArray());
+                }
 
                 int queuePos = 1;
                 foreach (UploadJobData job in inUploadQueue)

@@ -70,9 +70,9 @@ namespace DentalShareService
 
                     var builder = CreateWebHostBuilder<Startup>(basePath, dummyURLs);
                     var webHost = builder.Build();
-                    webHost.Start();
-                    // Set only after Start succeeds, so a failed start leaves it null for a retry.
+                    // Set before Start, so a failed start is stopped below and left null for a retry.
                     _WebHost = webHost;
+                    webHost.Start();
                 }
                 catch (Exception)
                 {

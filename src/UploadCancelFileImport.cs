@@ -64,6 +64,9 @@ namespace DentalShareService
                 {
                     log.Debug("Load cancel data from " + uplFile);
                     DentalShareService.V10.UploadCancel? jobData = DentalShareService.V10.UploadCancel.Load(uplFile);
+                    // without its grant there is no upload to cancel on any server
+                    if (jobData.Grant == null)
+                        continue;
                     // The file's last write time becomes the creation time that
                     // FindCancelsNotSucceded filters on.
                     var lastModified = File.GetLastWriteTime(uplFile);

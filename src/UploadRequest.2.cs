@@ -35,7 +35,7 @@ namespace DentalShareService
         private long estimatedBuffer;
         private long estimatedUpRate;
         private string fileId;
-        private int resumePos;
+        private long resumePos;
         private long totalBytes;
         private IBufferedCipher aesCipher = CipherUtilities.GetCipher("AES/CBC/PKCS7PADDING");
         private SecureRandom random = new SecureRandom();

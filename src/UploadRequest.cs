@@ -235,7 +235,7 @@ namespace DentalShareService
 			if (!_disposed) {
 				_disposed = true;
 				if (disposing) {
-					if (responseTask != null)
+					if (responseTask != null && responseTask.IsCompleted)
 						responseTask.Dispose();
 
 					if (msgContent != null)

@@ -13,8 +13,8 @@ namespace DentalShareService
         private UploadReturnCode _returnCode;
         private UploadContinueCode _continueCode;
         private string _fileId = "";
-        private int _resumeOn = -1;
-        private int _fileLength = -1;
+        private long _resumeOn = -1;
+        private long _fileLength = -1;
         private string _message = "";
         private string _others = "";
 
@@ -54,10 +54,10 @@ namespace DentalShareService
                             this._fileId = value;
                             break;
                         case "resumeOn":
-                            this._resumeOn = Convert.ToInt32(value);
+                            this._resumeOn = Convert.ToInt64(value);
                             break;
                         case "fileLength":
-                            this._fileLength = Convert.ToInt32(value);
+                            this._fileLength = Convert.ToInt64(value);
                             break;
                         case "message":
                             this._message += Environment.NewLine + value;
@@ -74,8 +74,8 @@ namespace DentalShareService
         public UploadReturnCode ReturnCode { get { return this._returnCode; } }
         public UploadContinueCode ContinueCode { get { return this._continueCode; } }
         public string FileId { get { return _fileId; } }
-        public int ResumeOn { get { return _resumeOn; } }
-        public int FileLength { get { return _fileLength; } }
+        public long ResumeOn { get { return _resumeOn; } }
+        public long FileLength { get { return _fileLength; } }
         public string Message { get { return _message; } }
         public string Others { get { return _others; } }
 

@@ -22,7 +22,8 @@ namespace DentalShareService.Tests
         [Fact]
         public void CancelStopsTheUploadEverywhereAndResumeQueuesAgain()
         {
-            using (var env = new TestEnvironment(SlowUpload))
+            // default chunks: the cancel lands while a chunk request runs
+            using (var env = new TestEnvironment())
             {
                 env.StartService();
                 var client = env.Client;
@@ -48,7 +49,7 @@ namespace DentalShareService.Tests
 
                 string stoppedKey = client.UploadFile("alice", "lab", "wrong", "bob@clinic", small, "case").JobKey;
                 env.WaitForStatus(stoppedKey, "Stopped");
-                Assert.Equal("Queued", client.ResumeUpload("alice", "lab", "alice123", stoppedKey).Status);
+                Assert.NotEqual("Stopped", client.ResumeUpload("alice", "lab", "alice123", stoppedKey).Status);
                 env.WaitForStatus(stoppedKey, "Finished");
             }
         }

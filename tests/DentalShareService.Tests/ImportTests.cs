@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using DentalShareCommunication.DentalShareWS;
 using DentalShareUtils;
 using Microsoft.Data.Sqlite;
@@ -54,6 +55,12 @@ namespace DentalShareService.Tests
                 var mismatched = WriteOldJob(env, "renamed", JobStatus.Queued, null);
                 Directory.CreateDirectory(env.ServerUploads);
                 string[] partials = { WriteOldCancel(env, "c0ffee01"), WriteOldCancel(env, "c0ffee02") };
+                // a cancel file without its grant is skipped, the others are still imported
+                WriteOldCancel(env, "c0ffee03");
+                string noGrant = Path.Combine(env.DataDir, "canceled", "c0ffee03.cancel");
+                XDocument cancelXml = XDocument.Load(noGrant);
+                cancelXml.Root.Element("_grant").Remove();
+                cancelXml.Save(noGrant);
 
                 env.StartService();
                 Assert.Contains("3 jobs imported from", env.Log);
