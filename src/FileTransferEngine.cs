@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -88,7 +89,7 @@ namespace DentalShareService
 
         private static String LastFileUploadMode = null;
 
-        private readonly Dictionary<String, DentalShareUtils.ServerConfig> userServerConfig = new Dictionary<String, DentalShareUtils.ServerConfig>();
+        private readonly ConcurrentDictionary<String, DentalShareUtils.ServerConfig> userServerConfig = new ConcurrentDictionary<String, DentalShareUtils.ServerConfig>();
 
         private Mutex _mutex;
 
@@ -146,6 +147,9 @@ namespace DentalShareService
                 if (_instance != null)
                 {
                     _instance.Stop();
+                    // closing the mutex lets a new engine take it, also on another thread
+                    _instance._mutex.Dispose();
+                    UploadJobData.LogMessageForJob -= new LogMessage(_instance.OnLogMessageForJob);
                     _instance = null;
                     log.Debug("FileTransferEngine.StopInstance finished");
                 }

@@ -130,8 +130,9 @@ namespace DentalShareService
                 }
                 finally
                 {
-                    // Cleared even on timeout or error, so StartService can build a new host
-                    // afterwards.
+                    // Disposed and cleared even on timeout or error, so its listeners and services
+                    // are released and StartService can build a new host afterwards.
+                    _WebHost.Dispose();
                     _WebHost = null;
                     log.Info($"StopService finished");
                 }
