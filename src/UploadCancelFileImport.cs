@@ -56,28 +56,27 @@ namespace DentalShareService
 
         private List<UploadCancel> ReadUploadCancelFiles(string canceldatadir)
         {
-            List<UploadCancel> loadedJobs = new List<UploadCancel>();
+            List<UploadCancel> loadedCancels = new List<UploadCancel>();
             if (Directory.Exists(canceldatadir))
             {
-                var uploadJobFiles = Directory.GetFiles(canceldatadir, "*.cancel");
-                foreach (var uplFile in uploadJobFiles)
+                var cancelFiles = Directory.GetFiles(canceldatadir, "*.cancel");
+                foreach (var cancelFile in cancelFiles)
                 {
-                    log.Debug("Load cancel data from " + uplFile);
-                    DentalShareService.V10.UploadCancel? jobData = DentalShareService.V10.UploadCancel.Load(uplFile);
+                    log.Debug("Load cancel data from " + cancelFile);
+                    DentalShareService.V10.UploadCancel? oldCancel = DentalShareService.V10.UploadCancel.Load(cancelFile);
                     // without its grant there is no upload to cancel on any server
-                    if (jobData.Grant == null)
+                    if (oldCancel.Grant == null)
                         continue;
                     // The file's last write time becomes the creation time that
                     // FindCancelsNotSucceded filters on.
-                    var lastModified = File.GetLastWriteTime(uplFile);
-                    var cancel = ConvertOldJCancel(jobData, lastModified);
-                    loadedJobs.Add(cancel);
+                    var lastModified = File.GetLastWriteTime(cancelFile);
+                    loadedCancels.Add(ConvertOldCancel(oldCancel, lastModified));
                 }
             }
-            return loadedJobs;
+            return loadedCancels;
         }
 
-        private UploadCancel ConvertOldJCancel(DentalShareService.V10.UploadCancel oldCancel, DateTime createdAt)
+        private UploadCancel ConvertOldCancel(DentalShareService.V10.UploadCancel oldCancel, DateTime createdAt)
         {
             // remove the URL Prefix from the mirrors:
             string[]? mirrors = null;
@@ -90,13 +89,12 @@ namespace DentalShareService
             // use the Mirror pool:
             var mirrorList = DentalShareUtils.MirrorListPool.GetMirrorList(mirrors);
             // Create the V3 cancel object:
-            var  cancel = new UploadCancel(
+            return new UploadCancel(
                     oldCancel.UserLogin, oldCancel.UserDomain, oldCancel.UserPasswd,
                     oldCancel.Grant.id, mirrorList,
                     oldCancel.JobKey,
                     oldCancel.finalizingUnknown,
                     createdAt);
-            return cancel;
         }
 
     }
