@@ -981,7 +981,7 @@ namespace DentalShareService
                     {
                         using (Stream dststrm = File.Open(encrFilename, FileMode.Create, FileAccess.Write, FileShare.Read))
                         {
-                            using (Stream cntstrm = new CounterStream(dststrm))
+                            using (CounterStream cntstrm = new CounterStream(dststrm))
                             {
                                 using (Stream hashstrm = new HashStream(cntstrm, hashSha))
                                 {
@@ -994,9 +994,9 @@ namespace DentalShareService
                                     if (!job.IsPackaged)
                                     {
                                         job.Progress.UpdateCompress(
-                                                srcstrm.Position, ((CounterStream)cntstrm).TotalBytesWritten);
+                                                srcstrm.Position, cntstrm.TotalBytesWritten);
                                         job.SetCheckData(
-                                                ((CounterStream)cntstrm).TotalBytesWritten, Utils.BytesToHexStr(hashSha.Hash));
+                                                cntstrm.TotalBytesWritten, Utils.BytesToHexStr(hashSha.Hash));
                                         job.SetJobStatus(JobStatus.Packaged, " Size: " + job.FinalSize + " bytes");
 
                                         SaveJobData(job);
@@ -1671,12 +1671,11 @@ namespace DentalShareService
             if (uploadResume == null)
                 return null;
 
-            UploadCancel cancel = new UploadCancel(job.UserLogin, job.UserDomain, job.UserPasswd
+            return new UploadCancel(job.UserLogin, job.UserDomain, job.UserPasswd
                 , uploadResume.id
                 , MirrorListPool.GetMirrorList(job.Mirrors)
                 , job.JobKey, job.JobStatus == JobStatus.Unknown
                 );
-            return cancel;
         }
 
         private bool UploadNextChunk(UploadJobData job, Session session, FileStream encstrm, String logPrefix)

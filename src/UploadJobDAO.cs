@@ -26,9 +26,8 @@ namespace DentalShareService
         {
                 DetachedCriteria criteria = DetachedCriteria.For<UploadJobData>()
                     .Add(Restrictions.Eq("_jobKey", jobKey));
-                var result = GetItemsWithCriteria(criteria);
                 // Returns the first match, or null if none.
-                return (result.Count == 0) ? null : result.FirstOrDefault();
+                return GetItemsWithCriteria(criteria).FirstOrDefault();
         }
 
         public UploadJobData[] FindOpenJobs(DateTime since)

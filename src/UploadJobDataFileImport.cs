@@ -103,8 +103,7 @@ namespace DentalShareService
 					}
 					catch (Exception ex)
 					{
-						string errorMessage = "UploadJobData Load failed " + Path.GetFileName(jobdir) + "\\jobmeta.dat";
-						log.Error(errorMessage, ex);
+						log.Error("UploadJobData Load failed " + Path.GetFileName(jobdir) + "\\jobmeta.dat", ex);
 					}
 
 					if (jobdata == null)
@@ -125,8 +124,7 @@ namespace DentalShareService
 						}
 						catch (Exception ex)
 						{
-							string errorMessage = "UploadJobData Load from backup failed too: " + Path.GetFileName(jobdir) + "\\jobmeta.dat.bak";
-							log.Error(errorMessage, ex);
+							log.Error("UploadJobData Load from backup failed too: " + Path.GetFileName(jobdir) + "\\jobmeta.dat.bak", ex);
 						}
 					}
 
